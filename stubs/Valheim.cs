@@ -74,29 +74,20 @@ public class Chat
     public bool HasFocus() => m_hasFocus;
 }
 
-public static class Console
+/// <summary>Whether a screen is showing, kept for each screen on its own; the host sets it.</summary>
+public class Screen<T>
 {
     public static bool m_visible;
     public static bool IsVisible() => m_visible;
 }
 
-public static class TextInput
-{
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
-}
+public class Console : Screen<Console> { }
 
-public static class Menu
-{
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
-}
+public class TextInput : Screen<TextInput> { }
 
-public static class InventoryGui
-{
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
-}
+public class Menu : Screen<Menu> { }
+
+public class InventoryGui : Screen<InventoryGui> { }
 
 public static class ZInput
 {

@@ -151,36 +151,28 @@ public class PluginTests : IDisposable
     {
         Plugin.SprintStopPercent.Value = 20f;
         Plugin.SprintStartPercent.Value = 60f;
+        bool RunAt(float stamina)
+        {
+            Me.m_stamina = stamina;
+            Frame();
+            return Me.m_run;
+        }
         StartAutoRun();
         Me.m_maxStamina = 0f;
-        Frame(); // no max stamina: run is left as it came
-        Assert.False(Me.m_run);
+        Assert.False(RunAt(100f)); // no max stamina: run is left as it came
         Me.m_maxStamina = 100f;
-        Frame();
-        Assert.True(Me.m_run);
-        Me.m_stamina = 20f;
-        Frame();
-        Assert.False(Me.m_run);
-        Me.m_stamina = 59f;
-        Frame();
-        Assert.False(Me.m_run);
-        Me.m_stamina = 60f;
-        Frame();
-        Assert.True(Me.m_run);
+        Assert.Equal(new[] { true, false, false, true }, new[] { RunAt(100f), RunAt(20f), RunAt(59f), RunAt(60f) });
 
         ZInput.Held.Add("Run");
         Frame();
         Frame(); // held, not pressed again
         ZInput.Held.Clear();
-        Me.m_stamina = 100f;
-        Frame();
-        Assert.False(Me.m_run);
+        Assert.False(RunAt(100f));
 
         Frame(autoRun: true); // off
         Frame();
         StartAutoRun();
-        Frame();
-        Assert.True(Me.m_run);
+        Assert.True(RunAt(100f));
     }
 
     [Fact]
