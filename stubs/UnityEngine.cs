@@ -82,11 +82,8 @@ namespace UnityEngine
 
         public int GetInstanceID() => _id;
 
-        public static void Destroy(Object obj)
-        {
-            if (obj is GameObject go) Physics.Colliders.RemoveAll(c => c.gameObject == go);
-            else if (obj is Collider col) Physics.Colliders.Remove(col);
-        }
+        /// <summary>A destroyed object's colliders leave the scene.</summary>
+        public static void Destroy(Object obj) => Physics.Colliders.RemoveAll(c => c.gameObject == obj);
     }
 
     public class GameObject : Object
@@ -188,8 +185,8 @@ namespace UnityEngine
     {
         private static readonly string[] Names =
         {
-            "Default", "TransparentFX", "Ignore Raycast", "character_noenv", "Water", "UI", "piece",
-            "Default_small", "static_solid", "character", "character_net", "vehicle", "viewblock"
+            "Default", "static_solid", "Default_small", "piece", "vehicle", "viewblock", "character",
+            "character_net", "character_noenv"
         };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
