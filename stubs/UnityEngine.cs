@@ -242,14 +242,10 @@ namespace UnityEngine
             return hitInfo.collider != null;
         }
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask)
-        {
-            foreach (var col in Colliders)
-                if (col is BoxCollider box && (layerMask & (1 << col.gameObject.layer)) != 0
-                    && Enter(box, position, Vector3.up, radius, out float t, out _) && t == 0f)
-                    return true;
-            return false;
-        }
+        /// <summary>Whether the sphere overlaps a box: a cast of no length meets only those.</summary>
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask) =>
+            SphereCastNonAlloc(position, radius, Vector3.up, new RaycastHit[1], 0f, layerMask,
+                QueryTriggerInteraction.Ignore) > 0;
 
         // Slab test of the ray against the box grown by the radius: the distance at which it enters,
         // 0 when it starts inside, and the normal of the face it enters through.
