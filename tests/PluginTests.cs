@@ -290,7 +290,7 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
-    public void IgnorePlants_passes_plants_pickables_and_bushes_and_none_with_it_off()
+    public void IgnorePlants_passes_plants_pickables_and_bushes_and_none_with_it_off_and_ignored_layers_pass_always()
     {
         var plant = Wall(0f, 1.2f, 4f);
         plant.AddComponent<Plant>();
@@ -311,6 +311,15 @@ public class PluginTests : IDisposable
             Assert.NotEqual(0f, Degrees(Me.m_moveDir));
             Frame(autoRun: true);
         }
+
+        // a layer the player doesn't collide with passes too, whatever IgnorePlants says
+        int piece = LayerMask.NameToLayer("piece");
+        Physics.IgnoreLayerCollision(Me.gameObject.layer, piece, true);
+        Me.transform.position = new Vector3(30f, 0f, 0f);
+        Box("Cart", "piece", 30f, 1f, 1.2f, 4f, 2f, 0.4f);
+        StartAutoRun();
+        Physics.IgnoreLayerCollision(Me.gameObject.layer, piece, false);
+        Assert.Equal(0f, Degrees(Me.m_moveDir));
     }
 
     [Fact]
