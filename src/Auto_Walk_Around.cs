@@ -376,7 +376,7 @@ namespace AutoWalkAround
                 // The angle eases back by 120 degrees per second of fixed step, for example 2.4
                 // degrees at 0.02 s. It only moves when the less-turned direction is clear, so the
                 // turn holds while the obstacle is still alongside.
-                if (!Blocked(pos, Turn(dir, back), early ? look * WalkableNormalY : look)) _angle = back;
+                if (!Blocked(pos, Turn(dir, back), early ? look * 0.6f : look)) _angle = back;
                 if (_angle == 0f)
                 {
                     if (_wasSteering) Plugin.Debug("[steer] back on course");
@@ -639,7 +639,7 @@ namespace AutoWalkAround
         private static bool Blocked(Vector3 pos, Vector3 dir, float dist)
         {
             // chest height catches the edge of a low building while the feet are clear
-            return Probe(pos + Vector3.up * CloseDistance, dir, dist)
+            return Probe(pos + Vector3.up * 0.7f, dir, dist)
                 || Probe(pos + Vector3.up * 1.4f, dir, dist);
         }
 
@@ -738,7 +738,7 @@ namespace AutoWalkAround
 
             // Horizontal speed at or under 0.6 m/s on the ground counts as slow. Leaving the
             // ground or moving faster restarts the clock.
-            if (v.magnitude > WalkableNormalY || !p.IsOnGround()) { _slowSince = -1f; return; }
+            if (v.magnitude > 0.6f || !p.IsOnGround()) { _slowSince = -1f; return; }
             // The first slow frame only starts the clock. The player must stay slow for 0.6 s to
             // count as stuck, and the clock is cleared again after each stuck.
             if (_slowSince < 0f) { _slowSince = now; return; }
