@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -277,8 +277,7 @@ namespace AutoWalkAround
         /// <summary>
         /// Keyed by collider instance id. It holds only the plant test result.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<int, bool> PassCache =
-            new System.Collections.Generic.Dictionary<int, bool>();
+        private static readonly Dictionary<int, bool> PassCache = new Dictionary<int, bool>();
         private static float _lastNoJumpLog; // the not-jumping line is logged at most every second
 
         private static int Mask()
@@ -683,8 +682,6 @@ namespace AutoWalkAround
 
             // plants, pickables and anything named like a bush or sapling
             if (!Plugin.IgnorePlants.Value) return false;
-            // Cached because GetComponentInParent on every obstacle, every frame, is what the
-            // cache avoids.
             int id = col.GetInstanceID();
             if (PassCache.TryGetValue(id, out bool cached)) return cached;
 
